@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace IxriVex.Tests
@@ -8,6 +9,7 @@ namespace IxriVex.Tests
     public class ProgramTests : IDisposable
     {
         readonly string folder = Path.Combine(Path.GetTempPath(), "ixrivex-" + Guid.NewGuid().ToString("N"));
+        string Rom => Path.Combine(folder, "test.rom");
 
         public ProgramTests()
         {
@@ -32,6 +34,7 @@ namespace IxriVex.Tests
                 RedirectStandardOutput = true,
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["STANDIN_SPI_ROM"] = Rom;
             using (var process = Process.Start(start))
             {
                 process.StandardInput.Write(input);
@@ -55,6 +58,59 @@ namespace IxriVex.Tests
             Assert.False(File.Exists(Path.Combine(folder, "WinRing0.sys")));
             Assert.False(File.Exists(Path.Combine(folder, "WinRing0x64.sys")));
             Assert.False(File.Exists(Path.Combine(folder, "WinRing0.License.txt")));
+        }
+    
+        static byte[] Pattern(int length, int seed)
+        {
+            var data = new byte[length];
+            for (int i = 0; i < length; i++)
+            {
+                data[i] = (byte)(i * 7 + seed + (i >> 8));
+            }
+            return data;
+        }
+
+        [Fact]
+        public void FlashProgramsTheFirst96KiBAndKeepsTheRest()
+        {
+            byte[] image = Pattern(0x20000, 1);
+            byte[] old = Pattern(0x20000, 2);
+            File.WriteAllBytes(Path.Combine(folder, "ec.bin"), image);
+            File.WriteAllBytes(Rom, old);
+
+            var (output, exitCode) = Run("ec.bin");
+
+            Assert.Contains("SPI ROM ID1=C2 ID2=20 ID3=11", output);
+            Assert.Contains("MX25L1006E 1M-BIT", output);
+            Assert.Contains("Erase ............100%", output);
+            Assert.Contains("Program ............100%", output);
+            Assert.Contains("Verify ............100%", output);
+            Assert.Contains("Update ec.bin file ok!", output);
+            Assert.Equal(1, exitCode);
+            byte[] rom = File.ReadAllBytes(Rom);
+            Assert.Equal(image.Take(0x18000), rom.Take(0x18000));
+            Assert.Equal(old.Skip(0x18000), rom.Skip(0x18000));
+        }
+
+        [Fact]
+        public void EraseAllLeavesErasedFlashPastTheImage()
+        {
+            byte[] image = Pattern(0x9000, 3);
+            File.WriteAllBytes(Path.Combine(folder, "ec.bin"), image);
+            File.WriteAllBytes(Rom, Pattern(0x20000, 4));
+
+            var (output, _) = Run("ec.bin 0 0 1");
+
+            Assert.Contains("Update ec.bin file ok!", output);
+            Assert.Equal(image.Concat(Enumerable.Repeat((byte)0xFF, 0x20000 - image.Length)), File.ReadAllBytes(Rom));
+        }
+
+        [Fact]
+        public void MissingImageIsReported()
+        {
+            var (output, _) = Run("missing.bin");
+
+            Assert.Contains("Open missing.bin fail !", output);
         }
     }
 }
