@@ -10,6 +10,7 @@ namespace IxriVex.Tests
     {
         readonly string folder = Path.Combine(Path.GetTempPath(), "ixrivex-" + Guid.NewGuid().ToString("N"));
         string Rom => Path.Combine(folder, "test.rom");
+        const string PowerOff = "Windows was asked to end the session with flags";
 
         public ProgramTests()
         {
@@ -90,6 +91,8 @@ namespace IxriVex.Tests
             byte[] rom = File.ReadAllBytes(Rom);
             Assert.Equal(image.Take(0x18000), rom.Take(0x18000));
             Assert.Equal(old.Skip(0x18000), rom.Skip(0x18000));
+            Assert.DoesNotContain("Please push any key to Exit !", output);
+            Assert.DoesNotContain(PowerOff, output);
         }
 
         [Fact]
@@ -103,6 +106,30 @@ namespace IxriVex.Tests
 
             Assert.Contains("Update ec.bin file ok!", output);
             Assert.Equal(image.Concat(Enumerable.Repeat((byte)0xFF, 0x20000 - image.Length)), File.ReadAllBytes(Rom));
+        }
+
+        [Fact]
+        public void ShutDownAsksWindowsToPowerOffAfterTheUpdate()
+        {
+            File.WriteAllBytes(Path.Combine(folder, "ec.bin"), Pattern(0x1000, 5));
+
+            var (output, exitCode) = Run("ec.bin 1");
+
+            Assert.Contains("Update ec.bin file ok!", output);
+            Assert.Contains(PowerOff + " 0x0000000C", output);
+            Assert.True(output.IndexOf("Update ec.bin file ok!") < output.IndexOf(PowerOff));
+            Assert.Equal(1, exitCode);
+        }
+
+        [Fact]
+        public void AnyKeyWaitsForAKeyAfterTheUpdate()
+        {
+            File.WriteAllBytes(Path.Combine(folder, "ec.bin"), Pattern(0x1000, 6));
+
+            var (output, exitCode) = Run("ec.bin 0 1", "k");
+
+            Assert.Contains("Please push any key to Exit !", output.Substring(output.IndexOf("Update ec.bin file ok!")));
+            Assert.Equal(1, exitCode);
         }
 
         [Fact]
