@@ -65,10 +65,7 @@ namespace OpenLibSys
 
         public Ols()
         {
-            for (int i = 0; i < ROM_SIZE; i++)
-            {
-                rom[i] = 0xFF;
-            }
+            Erase(0, ROM_SIZE);
             if (File.Exists(romPath))
             {
                 byte[] content = File.ReadAllBytes(romPath);
