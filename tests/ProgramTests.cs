@@ -60,7 +60,7 @@ namespace IxriVex.Tests
             Assert.False(File.Exists(Path.Combine(folder, "WinRing0x64.sys")));
             Assert.False(File.Exists(Path.Combine(folder, "WinRing0.License.txt")));
         }
-    
+
         static byte[] Pattern(int length, int seed)
         {
             var data = new byte[length];
