@@ -52,8 +52,8 @@ namespace OpenLibSys
         readonly string romPath = Environment.GetEnvironmentVariable("STANDIN_SPI_ROM") ?? "spi.rom";
         readonly byte[] rom = new byte[ROM_SIZE];
 
-        // PM1: the byte waiting for the host, and the follow-mode command (0x02 or 0x03) whose
-        // byte comes next.
+        // PM1: the byte waiting for the host, whether the EC is idle (in follow mode), and the
+        // follow-mode command (0x02 or 0x03) whose byte comes next.
         bool obf, idle;
         byte pm1Data, pendingCommand;
 
@@ -198,6 +198,8 @@ namespace OpenLibSys
             obf = true;
         }
 
+        byte Opcode => frame.Count > 0 ? frame[0] : (byte)0;
+
         int Address()
         {
             return ((frame[1] << 16) | (frame[2] << 8) | frame[3]) & (ROM_SIZE - 1);
@@ -206,7 +208,7 @@ namespace OpenLibSys
         byte ClockOut()
         {
             int n = clocked++;
-            byte opcode = frame.Count > 0 ? frame[0] : (byte)0;
+            byte opcode = Opcode;
             if (opcode == 0x9F && n < JedecId.Length)
             {
                 return JedecId[n];
@@ -226,7 +228,7 @@ namespace OpenLibSys
         // Chip select goes high: a write enable, erase or program frame takes effect now.
         void EndFrame()
         {
-            byte opcode = frame.Count > 0 ? frame[0] : (byte)0;
+            byte opcode = Opcode;
             if (opcode == 0x06)
             {
                 writeEnabled = true;
