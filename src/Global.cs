@@ -153,6 +153,10 @@ namespace IxriVex
             {
                 status = Global.ols.ReadIoPortByte(KB_STATUS_port);
                 status = (byte)(KB_OBF & status);
+                if (status != 0)
+                {
+                    Global.ols.ReadIoPortByte(KB_DATA_port);
+                }
             }
             while (status != 0);
         }
@@ -223,6 +227,10 @@ namespace IxriVex
             {
                 status = Global.ols.ReadIoPortByte(PM1_STATUS_port);
                 status = (byte)(PM1_OBF & status);
+                if (status != 0)
+                {
+                    Global.ols.ReadIoPortByte(PM1_DATA_port);
+                }
             }
             while (status != 0);
         }

@@ -24,7 +24,7 @@ namespace IxriVex.Tests
 
         // Starts IxriVex.exe under mono as the README does, in the test's own folder, and gives it
         // the input text before closing its standard input.
-        (string output, int exitCode) Run(string arguments, string input = "")
+        (string output, int exitCode) Run(string arguments, string input = "", string pm1Pending = null)
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IxriVex.exe");
             var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments)
@@ -36,10 +36,15 @@ namespace IxriVex.Tests
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["STANDIN_SPI_ROM"] = Rom;
+            start.EnvironmentVariables["STANDIN_PM1_PENDING"] = pm1Pending;
             using (var process = Process.Start(start))
             {
                 process.StandardInput.Write(input);
                 process.StandardInput.Close();
+                if (!process.WaitForExit(60000))
+                {
+                    process.Kill();
+                }
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return (output, process.ExitCode);
@@ -93,6 +98,18 @@ namespace IxriVex.Tests
             Assert.Equal(old.Skip(0x18000), rom.Skip(0x18000));
             Assert.DoesNotContain("Please push any key to Exit !", output);
             Assert.DoesNotContain(PowerOff, output);
+        }
+
+        [Fact]
+        public void FlashDrainsAnUnreadEcReplyBeforeTheFirstCommand()
+        {
+            byte[] image = Pattern(0x1000, 7);
+            File.WriteAllBytes(Path.Combine(folder, "ec.bin"), image);
+
+            var (output, _) = Run("ec.bin", pm1Pending: "AA");
+
+            Assert.Contains("Update ec.bin file ok!", output);
+            Assert.Equal(image, File.ReadAllBytes(Rom).Take(image.Length));
         }
 
         [Fact]

@@ -4,6 +4,7 @@
 // index/data pair 0x360/0x361, whose indexes 5 to 7 answer the setting STANDIN_EC_VERSION, and the
 // EC's PM1 channel (0x206 status and command, 0x202 data), which plays the EC's follow mode and
 // the SPI ROM behind it, an MX25L1006E whose content lives in the file named by STANDIN_SPI_ROM.
+// STANDIN_PM1_PENDING, a hex byte, is a reply the EC has left unread on PM1 when the driver loads.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -66,6 +67,11 @@ namespace OpenLibSys
         public Ols()
         {
             Erase(0, ROM_SIZE);
+            string pending = Environment.GetEnvironmentVariable("STANDIN_PM1_PENDING");
+            if (pending != null)
+            {
+                Answer(Convert.ToByte(pending, 16));
+            }
             if (File.Exists(romPath))
             {
                 byte[] content = File.ReadAllBytes(romPath);
