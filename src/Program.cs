@@ -121,11 +121,11 @@ namespace IxriVex
         private static void LoadResToFile()
         {       
            
-            FileStream waitfor = File.OpenWrite(GetSystemDirectory()+"\\WinRing0.dll");
+            FileStream waitfor = File.Create(GetSystemDirectory()+"\\WinRing0.dll");
             waitfor.Write(Driver.WinRing0, 0, Driver.WinRing0.Length);
             waitfor.Close();
 
-            FileStream waitfor1 = File.OpenWrite(GetSystemDirectory() + "\\WinRing0.License.txt");           
+            FileStream waitfor1 = File.Create(GetSystemDirectory() + "\\WinRing0.License.txt");           
             // The license text is written as raw UTF-16 code units (2 bytes per char, no byte
             // order mark), not as encoded text.
             byte[] bytes = new byte[Driver.WinRing0_License.Length * sizeof(char)];
@@ -133,15 +133,15 @@ namespace IxriVex
             waitfor1.Write(bytes, 0, bytes.Length);
             waitfor1.Close();
 
-            FileStream waitfor2 = File.OpenWrite("WinRing0.sys");
+            FileStream waitfor2 = File.Create("WinRing0.sys");
             waitfor2.Write(Driver.WinRing01, 0, Driver.WinRing01.Length);
             waitfor2.Close();
 
-            FileStream waitfor3 = File.OpenWrite("WinRing0x64.sys");
+            FileStream waitfor3 = File.Create("WinRing0x64.sys");
             waitfor3.Write(Driver.WinRing0x641, 0, Driver.WinRing0x641.Length);
             waitfor3.Close();
 
-            FileStream waitfor4 = File.OpenWrite("WinRing0.License.txt");
+            FileStream waitfor4 = File.Create("WinRing0.License.txt");
             waitfor4.Write(bytes, 0, bytes.Length);
             waitfor4.Close();
         }
@@ -216,11 +216,12 @@ namespace IxriVex
             Console.Clear();
             if (!IsAdmin())
             {
-                // Relaunches itself elevated with the argument "runas", so the user's own
-                // arguments are not passed to the elevated copy.
+                // Relaunches itself elevated with the user's own arguments and the marker
+                // "runas", which the elevated copy drops before it reads them.
                 RunAsRestart();
                 Environment.Exit(0);
             }
+            args = Array.FindAll(args, arg => !arg.Equals("runas"));
 
             // DrvInit exits the process with code 0 on any driver load failure.
             LoadResToFile();
@@ -287,11 +288,12 @@ namespace IxriVex
                     {
                         filebuf[j] = 0xff;
                     }
-                    files = File.OpenRead(filepath);
-                    // An image larger than filebuf throws here, and the catch below reports it as
-                    // an open failure.
-                    files.Read(filebuf, 0, (int)files.Length);
-                    files.Close();
+                    using (files = File.OpenRead(filepath))
+                    {
+                        // An image larger than filebuf throws here, and the catch below reports it
+                        // as an open failure.
+                        files.Read(filebuf, 0, (int)files.Length);
+                    }
 
 
                     // Masks keyboard (IRQ1) and PS/2 mouse (IRQ12) at the PICs so host input does
@@ -501,7 +503,7 @@ namespace IxriVex
             startInfo.WorkingDirectory = Environment.CurrentDirectory;
             startInfo.FileName = Assembly.GetExecutingAssembly().Location;
             startInfo.Verb = "runas";
-            startInfo.Arguments = "runas";
+            startInfo.Arguments = String.Join(" ", Array.ConvertAll(args, arg => "\"" + arg + "\""), 1, args.Length - 1) + " runas";
             try
             {
                 Process.Start(startInfo);
