@@ -36,7 +36,10 @@ namespace IxriVex.Tests
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["STANDIN_SPI_ROM"] = Rom;
-            start.EnvironmentVariables["STANDIN_PM1_PENDING"] = pm1Pending;
+            if (pm1Pending != null)
+            {
+                start.EnvironmentVariables["STANDIN_PM1_PENDING"] = pm1Pending;
+            }
             using (var process = Process.Start(start))
             {
                 process.StandardInput.Write(input);
