@@ -121,29 +121,29 @@ namespace IxriVex
         private static void LoadResToFile()
         {       
            
-            FileStream waitfor = File.Create(GetSystemDirectory()+"\\WinRing0.dll");
-            waitfor.Write(Driver.WinRing0, 0, Driver.WinRing0.Length);
-            waitfor.Close();
+            FileStream dllFile = File.Create(GetSystemDirectory()+"\\WinRing0.dll");
+            dllFile.Write(Driver.WinRing0, 0, Driver.WinRing0.Length);
+            dllFile.Close();
 
-            FileStream waitfor1 = File.Create(GetSystemDirectory() + "\\WinRing0.License.txt");           
+            FileStream licenseFile = File.Create(GetSystemDirectory() + "\\WinRing0.License.txt");           
             // The license text is written as raw UTF-16 code units (2 bytes per char, no byte
             // order mark), not as encoded text.
             byte[] bytes = new byte[Driver.WinRing0_License.Length * sizeof(char)];
             Buffer.BlockCopy(Driver.WinRing0_License.ToCharArray(), 0, bytes, 0, bytes.Length);
-            waitfor1.Write(bytes, 0, bytes.Length);
-            waitfor1.Close();
+            licenseFile.Write(bytes, 0, bytes.Length);
+            licenseFile.Close();
 
-            FileStream waitfor2 = File.Create("WinRing0.sys");
-            waitfor2.Write(Driver.WinRing01, 0, Driver.WinRing01.Length);
-            waitfor2.Close();
+            FileStream driverFile = File.Create("WinRing0.sys");
+            driverFile.Write(Driver.WinRing01, 0, Driver.WinRing01.Length);
+            driverFile.Close();
 
-            FileStream waitfor3 = File.Create("WinRing0x64.sys");
-            waitfor3.Write(Driver.WinRing0x641, 0, Driver.WinRing0x641.Length);
-            waitfor3.Close();
+            FileStream x64DriverFile = File.Create("WinRing0x64.sys");
+            x64DriverFile.Write(Driver.WinRing0x641, 0, Driver.WinRing0x641.Length);
+            x64DriverFile.Close();
 
-            FileStream waitfor4 = File.Create("WinRing0.License.txt");
-            waitfor4.Write(bytes, 0, bytes.Length);
-            waitfor4.Close();
+            FileStream localLicenseFile = File.Create("WinRing0.License.txt");
+            localLicenseFile.Write(bytes, 0, bytes.Length);
+            localLicenseFile.Close();
         }
         /// <summary>
         /// Removes the driver files from the current directory. Failures are ignored, so a locked
