@@ -139,7 +139,7 @@ namespace IxriVex
 
             do
             {
-                status = Global.ols.ReadIoPortByte(0x64);
+                status = Global.ols.ReadIoPortByte(KB_STATUS_port);
                 status = (byte)(KB_OBF & status);
             }
             while (status == 0);
@@ -333,11 +333,8 @@ namespace IxriVex
         }
          public static byte BReadByteFromSPI()
         {
-            byte reflag = 0x00;
             send_PM1_cmd(0x04);         
-            reflag = Read_PM1_data();
-
-            return reflag;
+            return Read_PM1_data();
 
         }
         /// <summary>
@@ -543,7 +540,7 @@ namespace IxriVex
         {
             uint dwcardIOAddr;
             dwcardIOAddr = Global.ols.PciBusDevFunc(0, 31, 0);  //project value
-            Global.ols.WritePciConfigWord(dwcardIOAddr, 0x82, 0x3F0F); ; //project value
+            Global.ols.WritePciConfigWord(dwcardIOAddr, 0x82, 0x3F0F); //project value
 
             write_sio(0x07, 0x0F);
             write_sio(0x60, 0x00);
