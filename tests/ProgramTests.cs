@@ -42,15 +42,15 @@ namespace IxriVex.Tests
             }
             using (var process = Process.Start(start))
             {
+                var output = process.StandardOutput.ReadToEndAsync();
                 process.StandardInput.Write(input);
                 process.StandardInput.Close();
                 if (!process.WaitForExit(60000))
                 {
                     process.Kill();
                 }
-                string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                return (output, process.ExitCode);
+                return (output.Result, process.ExitCode);
             }
         }
 
